@@ -29,8 +29,7 @@ public static class PatchEngine {
         return p;
     }
     public static Dictionary<string, object> Catalog() {
-        // 2097152 bytes is 2 MiB, the same limit as MaxJsonLength.
-        string p = Local("catalog.signed.json"); if (!File.Exists(p) || new FileInfo(p).Length > 2097152) throw new Exception("Katalog mod tidak ditemukan atau terlalu besar.");
+        string p = Local("catalog.signed.json"); if (!File.Exists(p) || new FileInfo(p).Length > json.MaxJsonLength) throw new Exception("Katalog mod tidak ditemukan atau terlalu besar.");
         Dictionary<string, object> env = Obj(json.DeserializeObject(File.ReadAllText(p, Encoding.UTF8)));
         if (Text(env, "format") != "hm-btn-signed-catalog/1") throw new Exception("Format paket tidak didukung.");
         byte[] manifest = Convert.FromBase64String(Text(env, "manifest_b64")), sig = Convert.FromBase64String(Text(env, "signature_b64"));
