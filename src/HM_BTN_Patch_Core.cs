@@ -74,7 +74,7 @@ public static class PatchEngine {
         // so no partial output is left. After Directory.Move the work path no longer exists and
         // nothing is deleted.
         try {
-            string input = source, currentHash = baseHash; List<object> inspected = new List<object>(); int index = 0;
+            string input = source, currentHash = baseHash; List<object> applied = new List<object>(); int index = 0;
             foreach (Dictionary<string, object> m in modules.Where(m => want.Contains(Text(m, "id")))) {
                 string id = Text(m, "id");
                 // The patch is picked by module id and by the hash of the current input, so each
@@ -103,7 +103,7 @@ public static class PatchEngine {
                     if (process.ExitCode != 0) throw new Exception("Decoder gagal memasang patch. File dasar tetap aman. " + se.Result);
                 }
                 currentHash = Hash(stage); if (currentHash != Text(v, "output_sha256") || new FileInfo(stage).Length != Convert.ToInt64(v["output_bytes"])) throw new Exception("Hasil patch tidak lolos verifikasi. Hasil sementara dibatalkan.");
-                inspected.Add(new { module = id, version = Text(m, "version"), output_sha256 = currentHash });
+                applied.Add(new { module = id, version = Text(m, "version"), output_sha256 = currentHash });
                 input = stage;
             }
             // The selection check guarantees at least one module ran, so input is always a stage
@@ -111,7 +111,7 @@ public static class PatchEngine {
             string final = Path.Combine(work, "HM_BTN_Mod_Game.bin"); File.Move(input, final);
             foreach (string f in Directory.GetFiles(work, "stage-*.bin")) File.Delete(f);
             File.WriteAllText(Path.Combine(work, "HM_BTN_Mod_Game.cue"), "FILE \"HM_BTN_Mod_Game.bin\" BINARY\r\n  TRACK 01 MODE2/2352\r\n    INDEX 01 00:00:00\r\n", new UTF8Encoding(false));
-            File.WriteAllText(Path.Combine(work, "PILIHAN_MOD.json"), json.Serialize(new { schema="hm-btn-patch-result/1", base_sha256=baseHash, output_sha256=currentHash, modules=inspected, bonus_unlocked=false, title_changed=false }), new UTF8Encoding(false));
+            File.WriteAllText(Path.Combine(work, "PILIHAN_MOD.json"), json.Serialize(new { schema="hm-btn-patch-result/1", base_sha256=baseHash, output_sha256=currentHash, modules=applied, bonus_unlocked=false, title_changed=false }), new UTF8Encoding(false));
             Directory.Move(work, output); progress(100, "Selesai. Buka HM_BTN_Mod_Game.cue di DuckStation."); return output;
         } finally { if (Directory.Exists(work) && Path.GetFileName(work).StartsWith(".hm-btn-", StringComparison.Ordinal) && Directory.GetParent(work).FullName == parent.FullName) Directory.Delete(work, true); }
     }
