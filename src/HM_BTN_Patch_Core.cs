@@ -108,7 +108,7 @@ public static class PatchEngine {
             }
             // The selection check guarantees at least one module ran, so input is always a stage
             // file here and never the source.
-            string final = Path.Combine(work, "HM_BTN_Mod_Game.bin"); File.Move(input, final);
+            File.Move(input, Path.Combine(work, "HM_BTN_Mod_Game.bin"));
             foreach (string f in Directory.GetFiles(work, "stage-*.bin")) File.Delete(f);
             File.WriteAllText(Path.Combine(work, "HM_BTN_Mod_Game.cue"), "FILE \"HM_BTN_Mod_Game.bin\" BINARY\r\n  TRACK 01 MODE2/2352\r\n    INDEX 01 00:00:00\r\n", new UTF8Encoding(false));
             File.WriteAllText(Path.Combine(work, "PILIHAN_MOD.json"), json.Serialize(new { schema="hm-btn-patch-result/1", base_sha256=baseHash, output_sha256=currentHash, modules=applied, bonus_unlocked=false, title_changed=false }), new UTF8Encoding(false));
